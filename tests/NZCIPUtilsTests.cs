@@ -55,6 +55,29 @@ namespace Melbelor.ZAF.ImageProcessing.Tests
             }
         }
 
+        [Fact]
+        public void CountNonZeroCountsLitPixelsOnlyWithoutPaddingOrAlpha()
+        {
+            // 10 pixels of 3 bytes give 30 bytes a row, padded to a stride of 32
+            using (Bitmap bmp24 = new Bitmap(10, 4, PixelFormat.Format24bppRgb))
+            {
+                bmp24.SetPixel(0, 0, Color.White);
+                bmp24.SetPixel(9, 1, Color.Red);
+                bmp24.SetPixel(5, 3, Color.FromArgb(0, 200, 0));
+                Assert.Equal(3, NZCIPUtils.CountNonZero(bmp24));
+            }
+
+            using (Bitmap bmp32 = new Bitmap(20, 20, PixelFormat.Format32bppArgb))
+            {
+                using (Graphics graphics = Graphics.FromImage(bmp32))
+                {
+                    graphics.Clear(Color.Black);
+                    graphics.FillRectangle(Brushes.White, 3, 4, 5, 6);
+                }
+                Assert.Equal(30, NZCIPUtils.CountNonZero(bmp32));
+            }
+        }
+
         static void SetIndex(Bitmap bmp, int x, int y, byte index)
         {
             BitmapData bmpData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
