@@ -8,6 +8,15 @@
 
 #define ZAF_EXPORT extern "C" __attribute__((visibility("default")))
 
+/// Four 32-bit ints, as NZCIPActivityRecognitionProcessor.RECT; right and bottom are exclusive.
+struct RECT
+{
+    int left;
+    int top;
+    int right;
+    int bottom;
+};
+
 // Circle detector settings for cv::HoughCircles
 static const int    CD_BLUR_SIZE = 9;
 static const double CD_BLUR_SIGMA = 2.0;
@@ -20,9 +29,21 @@ static const int    CD_MAX_RADIUS = 0;
 // The C# side hands in arrays of 100 entries
 static const int    CD_MAX_CIRCLES = 100;
 
+// A pixel is active when its gray value differs from the previous frame's by more than this
+static const int    ARP_ACTIVITY_THRESHOLD = 25;
+
 // Circle detector state, set by CDInit
 static int m_iVideoWidth = 0;
 static int m_iVideoHeight = 0;
+
+// Activity recognition state, set by ARPInit and ARPInitWithMasks
+static int m_iImageWidth = 0;
+static int m_iImageHeight = 0;
+static std::vector<RECT> m_vecRectangles;
+// One mask a region, 255 where a pixel is measured; an empty mask measures the whole region
+static std::vector<cv::Mat> m_vecMasks;
+// The last frame processed since the init; empty before the first
+static cv::Mat m_matPreviousImage;
 
 
 //______________________________________________________________________________________________________________
@@ -53,11 +74,84 @@ static cv::Mat GrayImage(void* ptr, int iWidth, int iHeight, int iBytesPerPixel,
     return grayImage;
 }
 
+static void InitActivityRecognition(int iImageWidth, int iImageHeight, int iNrOfRectangles, RECT* rectangles)
+{
+    m_iImageWidth = iImageWidth;
+    m_iImageHeight = iImageHeight;
+    m_vecRectangles.assign(rectangles, rectangles + iNrOfRectangles);
+    m_vecMasks.assign(iNrOfRectangles, cv::Mat());
+
+    // An init forgets any frame seen before it
+    m_matPreviousImage.release();
+}
+
 
 //______________________________________________________________________________________________________________
 //
 // P U B L I C   M E T H O D S
 //______________________________________________________________________________________________________________
+ZAF_EXPORT void ARPInit(int iImageWidth, int iImageHeight, int iNrOfRectangles, RECT* rectangles)
+{
+    InitActivityRecognition(iImageWidth, iImageHeight, iNrOfRectangles, rectangles);
+}
+
+ZAF_EXPORT void ARPInitWithMasks(int iImageWidth, int iImageHeight, int iNrOfMasks, RECT* maskRectangles, unsigned char** maskBuffers, int* maskBytesPerPixel, int* maskBufferLengths)
+{
+    InitActivityRecognition(iImageWidth, iImageHeight, iNrOfMasks, maskRectangles);
+
+    // Mask i covers region i pixel for pixel; only its non-zero pixels are measured
+    for (int i = 0; i < iNrOfMasks; i++)
+    {
+        RECT rect = maskRectangles[i];
+        int iMaskWidth = rect.right - rect.left;
+        int iMaskHeight = rect.bottom - rect.top;
+        m_vecMasks[i] = GrayImage(maskBuffers[i], iMaskWidth, iMaskHeight, maskBytesPerPixel[i], maskBufferLengths[i]) != 0;
+    }
+}
+
+ZAF_EXPORT int ARPProcessImage(unsigned char* ptr, int iBytesPerPixel, int iBufferLength, int* succeededResults, double* activityResults)
+{
+    cv::Mat grayImage = GrayImage(ptr, m_iImageWidth, m_iImageHeight, iBytesPerPixel, iBufferLength);
+
+    int iNrOfRectangles = (int)m_vecRectangles.size();
+    for (int i = 0; i < iNrOfRectangles; i++)
+    {
+        succeededResults[i] = 0;
+        activityResults[i] = 0.0;
+
+        // On the first frame after an init there is nothing to compare with
+        if (m_matPreviousImage.empty())
+        {
+            continue;
+        }
+
+        RECT rect = m_vecRectangles[i];
+        cv::Rect roi(rect.left, rect.top, rect.right - rect.left, rect.bottom - rect.top);
+
+        cv::Mat differenceImage;
+        cv::absdiff(grayImage(roi), m_matPreviousImage(roi), differenceImage);
+        cv::Mat activeImage = differenceImage > ARP_ACTIVITY_THRESHOLD;
+
+        int iNrOfMeasuredPixels = roi.area();
+        if (!m_vecMasks[i].empty())
+        {
+            activeImage &= m_vecMasks[i];
+            iNrOfMeasuredPixels = cv::countNonZero(m_vecMasks[i]);
+        }
+
+        // A region without a measured pixel has no activity to report
+        if (iNrOfMeasuredPixels > 0)
+        {
+            succeededResults[i] = 1;
+            activityResults[i] = cv::countNonZero(activeImage) / (double)iNrOfMeasuredPixels;
+        }
+    }
+
+    m_matPreviousImage = grayImage;
+
+    return iNrOfRectangles;
+}
+
 ZAF_EXPORT void CDInit(int iVideoWidth, int iVideoHeight)
 {
     m_iVideoWidth = iVideoWidth;
