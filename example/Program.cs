@@ -42,11 +42,11 @@ namespace Melbelor.ZAF.ImageProcessing.Example
 
                 // The four quadrants of the frame, left to right and top to bottom
                 int iHalfWidth = bmpImage.Width / 2, iHalfHeight = bmpImage.Height / 2;
-                List<Rectangle> lstQuadrants = new List<Rectangle>();
-                foreach (Point ptCorner in new[] { new Point(0, 0), new Point(iHalfWidth, 0), new Point(0, iHalfHeight), new Point(iHalfWidth, iHalfHeight) })
+                List<Rectangle> lstQuadrants = new List<Rectangle>
                 {
-                    lstQuadrants.Add(new Rectangle(ptCorner, new Size(iHalfWidth, iHalfHeight)));
-                }
+                    new Rectangle(0, 0, iHalfWidth, iHalfHeight), new Rectangle(iHalfWidth, 0, iHalfWidth, iHalfHeight),
+                    new Rectangle(0, iHalfHeight, iHalfWidth, iHalfHeight), new Rectangle(iHalfWidth, iHalfHeight, iHalfWidth, iHalfHeight)
+                };
 
                 NZCIPActivityRecognitionProcessor activityProcessor = new NZCIPActivityRecognitionProcessor();
                 activityProcessor.Init(bmpImage.Width, bmpImage.Height, lstQuadrants);
