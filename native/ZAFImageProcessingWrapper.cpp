@@ -74,7 +74,12 @@ static cv::Mat GrayImage(void* ptr, int iWidth, int iHeight, int iBytesPerPixel,
     return grayImage;
 }
 
-static void InitActivityRecognition(int iImageWidth, int iImageHeight, int iNrOfRectangles, RECT* rectangles)
+
+//______________________________________________________________________________________________________________
+//
+// P U B L I C   M E T H O D S
+//______________________________________________________________________________________________________________
+ZAF_EXPORT void ARPInit(int iImageWidth, int iImageHeight, int iNrOfRectangles, RECT* rectangles)
 {
     m_iImageWidth = iImageWidth;
     m_iImageHeight = iImageHeight;
@@ -85,19 +90,9 @@ static void InitActivityRecognition(int iImageWidth, int iImageHeight, int iNrOf
     m_matPreviousImage.release();
 }
 
-
-//______________________________________________________________________________________________________________
-//
-// P U B L I C   M E T H O D S
-//______________________________________________________________________________________________________________
-ZAF_EXPORT void ARPInit(int iImageWidth, int iImageHeight, int iNrOfRectangles, RECT* rectangles)
-{
-    InitActivityRecognition(iImageWidth, iImageHeight, iNrOfRectangles, rectangles);
-}
-
 ZAF_EXPORT void ARPInitWithMasks(int iImageWidth, int iImageHeight, int iNrOfMasks, RECT* maskRectangles, unsigned char** maskBuffers, int* maskBytesPerPixel, int* maskBufferLengths)
 {
-    InitActivityRecognition(iImageWidth, iImageHeight, iNrOfMasks, maskRectangles);
+    ARPInit(iImageWidth, iImageHeight, iNrOfMasks, maskRectangles);
 
     // Mask i covers region i pixel for pixel; only its non-zero pixels are measured
     for (int i = 0; i < iNrOfMasks; i++)
