@@ -34,7 +34,7 @@ namespace Melbelor.ZAF.ImageProcessing
 
         //______________________________________________________________________________________________________________
         //
-        // ActivityRecognitionProcessor class constructor
+        // NZCIPActivityRecognitionProcessor class constructor
         //______________________________________________________________________________________________________________
         public NZCIPActivityRecognitionProcessor()
         {
