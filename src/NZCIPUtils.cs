@@ -102,7 +102,7 @@ namespace Melbelor.ZAF.ImageProcessing
         static extern unsafe byte* memcpy(byte* dst, byte* src, int count);
 
         /// <summary>
-        /// memset is declared but not called by the shown code.
+        /// memset is declared but not called.
         /// </summary>
         [DllImport("ntdll.dll", EntryPoint = "memset", CallingConvention = CallingConvention.Cdecl)]
         static extern unsafe byte* memset(byte* dst, int filler, int count);
